@@ -63,7 +63,7 @@ internal static class Desktop {
         // bound to this machine's code.
         if (AnnualActivation.Verify(token, DateTime.Now)) return true;
         return token.StartsWith("LR3.", StringComparison.Ordinal) && License.Verify(token, License.MachineCode(),
-            "<RSAKeyValue><Modulus>wqY108GQDItUn9L4H0NscOYouXgk1xVxj9Rm1XgpJKWBfP1nInB3PuY0HxBFGD7hjdUmS/05Nui2EbIg7Mue0NN17DaGtDoU5yI6vGBk6Dk/tcumHIaShbE65eGd8akHht6QRqFKpQB5hLfgJv7biYncy25FXPvXDzOt8nfOtw3d9T4uPWCYWUyL6pluBoLbOicetqzTA2HvF3L1ZXt4KCRgav6nNyQ395wQeCn4VtSCXeHzVkY+EDZG+JGM9GeU2TVBTUGvFaPNZsmY9QuuHPP/rYAT7Ok0ZcnIAbBvTHSZXMeWF0tXERpRUkNLHaU6vhgWumQ66lTDeSFe31kNI1+N68s5AEgEOa7UQT7lhn2ubwfWt9a+4tm+C36vVi3gPkV8EN3Yri7GkGlEHUYGb+md8iq7G81sOOr3jG5DovzAO29GTyuf7FX27xvpLZJ7uTsgfNmseDjOfXt7xWAgXThJUyTUMY4pvpri/eapVVmUOeA/8gOipwxdM4oteRiN</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+            IssuerPublicKey.Value);
     }
     internal static void WriteFile(string path, byte[] content) {
         // A unique temp name keeps concurrent writers apart and leaves the target untouched until
