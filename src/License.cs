@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -59,7 +60,7 @@ internal static class AnnualActivation {
     /// is expired.
     /// </summary>
     internal static bool Verify(string token, DateTime now) {
-        return token.StartsWith("LRY" + now.Year.ToString("D4") + ".", StringComparison.Ordinal)
+        return token.StartsWith("LRY" + now.Year.ToString("D4", CultureInfo.InvariantCulture) + ".", StringComparison.Ordinal)
             && License.Verify(token, License.MachineCode(), IssuerPublicKey.Value);
     }
 }

@@ -101,7 +101,7 @@ internal sealed class RecorderWindow : Form {
             AddRoom(sender, args);
         };
 
-        savePath = new TextBox { Dock = DockStyle.Fill, AccessibleName = "保持路径" };
+        savePath = new TextBox { Dock = DockStyle.Fill, AccessibleName = "保存路径" };
         Button browse = MakeButton("浏览", BrowseSavePath);
         browse.Dock = DockStyle.Fill;
         browse.MinimumSize = Size.Empty;
@@ -128,7 +128,7 @@ internal sealed class RecorderWindow : Form {
         targetRow.Controls.Add(platform, 1, 0);
         targetRow.Controls.Add(roomId, 2, 0);
         targetRow.Controls.Add(add, 3, 0);
-        targetRow.Controls.Add(new Label { Text = "保持路径", Anchor = AnchorStyles.Left, AutoSize = true }, 4, 0);
+        targetRow.Controls.Add(new Label { Text = "保存路径", Anchor = AnchorStyles.Left, AutoSize = true }, 4, 0);
         targetRow.Controls.Add(savePath, 5, 0);
         targetRow.Controls.Add(browse, 6, 0);
 

@@ -28,10 +28,9 @@ public class JobTests : IDisposable {
         if (window != null) window.Dispose();
     }
 
-    RecorderWindow Open() {
+    void Open() {
         window = new RecorderWindow(new EventWaitHandle(false, EventResetMode.AutoReset));
         window.Show();
-        return window;
     }
 
     T Get<T>(string field) {
@@ -39,16 +38,18 @@ public class JobTests : IDisposable {
     }
 
     void Click(string text) {
-        Control[] all = Get<Control>("log").Parent.Controls.Cast<Control>().SelectMany(row => row.Controls.Cast<Control>()).ToArray();
-        all.OfType<Button>().Single(button => button.Text == text).PerformClick();
+        window.Controls.Cast<Control>().SelectMany(row => row.Controls.OfType<Button>()).Single(button => button.Text == text).PerformClick();
     }
 
-    /// <summary>Lets the window's timer run until its log shows the text.</summary>
-    string WaitForLog(string text) {
+    /// <summary>Lets the window's timer run until done, for ten seconds at most.</summary>
+    static void WaitFor(Func<bool> done) {
+        for (int i = 0; i < 200 && !done(); i++) { Application.DoEvents(); Thread.Sleep(50); }
+    }
+
+    void WaitForLog(string text) {
         RichTextBox log = Get<RichTextBox>("log");
-        for (int i = 0; i < 200 && !log.Text.Contains(text); i++) { Application.DoEvents(); Thread.Sleep(50); }
+        WaitFor(() => log.Text.Contains(text));
         Assert.Contains(text, log.Text);
-        return log.Text;
     }
 
     void Set(string field, object value) {
@@ -243,8 +244,7 @@ public class JobTests : IDisposable {
         Set("fullAccess", true);
         typeof(RecorderWindow).GetMethod("RefreshState", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, null);
         Set("accessYear", DateTime.Now.Year - 1);
-        Set("lines", new System.Collections.Concurrent.ConcurrentQueue<string>(new[] { "next tick" }));
-        WaitForLog("next tick");
+        WaitFor(() => Get<Label>("state").Text.StartsWith("免费版"));
         Assert.StartsWith("免费版", Get<Label>("state").Text);
     }
 
