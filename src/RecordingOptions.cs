@@ -69,11 +69,12 @@ internal sealed class RecordingOptions {
         string newline = text.Contains("\r\n") || !text.Contains("\n") ? "\r\n" : "\n";
         Match section = Section.Match(text);
         string body = section.Groups["body"].Value;
+        if (section.Success && !section.Value.Contains("\n")) body = newline;   // the header is the file's last line: end it first
         var saved = ParsePending(File.ReadAllText(pending[pending.Length - 1], ConfigEncoding), body);
         string[] values = saved.Values();
         for (int i = 0; i < Keys.Length; i++) {
-            // legacyInterval is null unless a four-line file was read, so the loop-interval key is
-            // only rewritten from legacy pending files.
+            // legacyInterval is null unless the pending file holds a loop interval (a four-line file, or
+            // a five-line file saved from one), so the loop-interval key is only rewritten then.
             if (values[i] == null) continue;   // keys without a pending value stay as they are
             Regex keyPattern = KeyPattern(Keys[i]);
             if (keyPattern.IsMatch(body))
@@ -110,7 +111,7 @@ internal sealed class RecordingOptions {
         if (!legacy && values.Length != Keys.Length || (values[2] != "是" && values[2] != "否"))
             throw new InvalidDataException("待保存的录制设置无效。");
         int seconds;
-        string legacyInterval = null;
+        string legacyInterval = values[1].Length > 0 ? values[1] : null;   // a five-line file saved from a legacy one keeps its interval
         if (legacy) {
             int interval;
             if (!int.TryParse(values[1], out interval) || interval < 1)

@@ -301,6 +301,9 @@ public class JobTests : IDisposable {
         Assert.True(new RecordingOptions("/tmp/$1", 60, false, "流畅").Save());
         Assert.Equal("[录制设置]\r\n视频分段时间(秒) = 60\r\n直播保存路径(不填则默认) = /tmp/$1\r\n分段录制是否开启 = 否\r\n"
             + "原画|超清|高清|标清|流畅 = 流畅\r\n[其他]\r\n视频分段时间(秒) = 5\r\n", File.ReadAllText(Settings));
+        File.WriteAllText(Settings, "[录制设置]");
+        Assert.True(new RecordingOptions("", 60, false, "原画").Save());
+        Assert.StartsWith("[录制设置]\r\n直播保存路径(不填则默认) = \r\n", File.ReadAllText(Settings));
         Assert.Throws<ArgumentException>(() => new RecordingOptions("", 0, false, "原画").Save());
         Assert.Throws<ArgumentException>(() => new RecordingOptions(Settings, 60, false, "原画").Save());
     }
