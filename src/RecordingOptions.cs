@@ -111,12 +111,11 @@ internal sealed class RecordingOptions {
         if (!legacy && values.Length != Keys.Length || (values[2] != "是" && values[2] != "否"))
             throw new InvalidDataException("待保存的录制设置无效。");
         int seconds;
-        string legacyInterval = values[1].Length > 0 ? values[1] : null;   // a five-line file saved from a legacy one keeps its interval
+        string legacyInterval = values[1].Length > 0 ? values[1] : null;   // a four-line file's interval, or a five-line file's saved from one
         if (legacy) {
             int interval;
             if (!int.TryParse(values[1], out interval) || interval < 1)
                 throw new InvalidDataException("待保存的循环时间无效。");
-            legacyInterval = values[1];
             seconds = ReadSegmentSeconds(section);
         } else if (!int.TryParse(values[4], out seconds)) {
             throw new InvalidDataException("待保存的视频分段时间无效。");
