@@ -110,11 +110,9 @@ internal sealed class RecorderWindow : Form {
             Padding = new Padding(13, 3, 13, 0)
         };
 
-        // Copy into a local before use so each column gets its own width: 110 for the label and 85
-        // for the platform list.
+        // Fixed widths: 110 for the label and 85 for the platform list.
         foreach (float width in new float[] { 110, 85 }) {
-            float fixedWidth = width;
-            targetRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, fixedWidth));
+            targetRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, width));
         }
         // The two 50 % columns split the leftover width evenly between the room box and the save
         // path.
