@@ -247,7 +247,7 @@ internal sealed class RecorderWindow : Form {
         } catch (Exception e) {
             // On read failure the controls fall back to 600-second segments and the first quality;
             // the failure goes to the log rather than a dialog.
-            segmentSeconds.Value = 600;
+            segmentSeconds.Value = RecordingOptions.DefaultSegmentSeconds;
             quality.SelectedIndex = 0;
             lines.Enqueue("无法读取录制设置：" + e.Message);
         }
