@@ -348,11 +348,11 @@ internal sealed class RecorderWindow : Form {
         // forbid.
         start.Enabled = trayStart.Enabled = worker == null;
         stop.Enabled = trayStop.Enabled = worker != null && !stopping;
-        string oldLabel = worker == null ? "待机" : (stopping ? "正在停止" : "监控与录制引擎运行中");
+        string runState = worker == null ? "待机" : (stopping ? "正在停止" : "监控与录制引擎运行中");
         state.Text = (fullAccess ? "完整版 · 地址数不限" : "免费版 · 最多 10 个地址")
-            + "  |  " + oldLabel;
+            + "  |  " + runState;
         invitation.Visible = !fullAccess;
-        tray.Text = "闪闪录屏 · " + oldLabel;
+        tray.Text = "闪闪录屏 · " + runState;
     }
 
     private void Tick(object sender, EventArgs args) {
