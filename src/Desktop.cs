@@ -91,9 +91,9 @@ internal sealed class InvitationForm : Form {
     public InvitationForm(string machineCode) {
         Text = "闪闪录屏 · 完整版激活";
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
-        ClientSize = new System.Drawing.Size(590, 292);
+        ClientSize = new Size(590, 292);
         StartPosition = FormStartPosition.CenterParent;
-        AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
+        AutoScaleMode = AutoScaleMode.Dpi;
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
         MinimizeBox = false;
